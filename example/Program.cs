@@ -36,9 +36,9 @@ internal static class Program
         PlayerAvatar carol = Spawn("Carol", local, 1003);
 
         // An enemy.
-        GameObject duck = new GameObject("Enemy - Apex Predator(Clone)");
-        Enemy enemy = duck.AddComponent<Enemy>();
-        enemy.EnemyParent = duck.AddComponent<EnemyParent>();
+        GameObject predator = new GameObject("Enemy - Apex Predator(Clone)");
+        Enemy enemy = predator.AddComponent<Enemy>();
+        enemy.EnemyParent = predator.AddComponent<EnemyParent>();
         enemy.EnemyParent.enemyName = "Apex Predator";
         SemiFunc.enemiesSpawned.Add(enemy);
         alice.playerHealth.Hurt(100, 0);
