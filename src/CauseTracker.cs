@@ -264,58 +264,58 @@ namespace HowTheyDied
                     continue;
                 }
 
-                string method_path = (type.FullName ?? type.Name) + "." + method.Name;
+                string methodPath = (type.FullName ?? type.Name) + "." + method.Name;
                 // Frames of this mod and of Harmony are skipped so the walk reaches the code that
                 // started the hurt.
-                if (method_path.StartsWith("HowTheyDied.") || method_path.StartsWith("HarmonyLib."))
+                if (methodPath.StartsWith("HowTheyDied.") || methodPath.StartsWith("HarmonyLib."))
                 {
                     continue;
                 }
 
                 // Giving up is matched before the FogMod fallback.
-                if (method_path.Contains("LostCause"))
+                if (methodPath.Contains("LostCause"))
                 {
                     return new DeathContext { Cause = Cause.GaveUp };
                 }
 
                 // Contains matches anywhere in the full name, including another mod's namespace.
                 // StartsWith matches game types with no namespace.
-                if (method_path.Contains("TaxmansOrders.Imposter"))
+                if (methodPath.Contains("TaxmansOrders.Imposter"))
                 {
                     return new DeathContext { Cause = Cause.Imposter };
                 }
-                if (method_path.Contains("FogMod"))
+                if (methodPath.Contains("FogMod"))
                 {
                     return new DeathContext { Cause = Cause.Tentacle };
                 }
-                if (method_path.Contains("Betrayal"))
+                if (methodPath.Contains("Betrayal"))
                 {
                     return new DeathContext { Cause = Cause.LeftBehind };
                 }
-                if (method_path.Contains("SelfDestruct") || method_path.StartsWith("MenuPageEsc"))
+                if (methodPath.Contains("SelfDestruct") || methodPath.StartsWith("MenuPageEsc"))
                 {
                     return new DeathContext { Cause = Cause.SelfDestruct };
                 }
                 // Must come before the general PlayerTumble check, or a tumble into an enemy would
                 // be reported as Impact.
-                if (method_path.StartsWith("PlayerTumble.HitEnemy"))
+                if (methodPath.StartsWith("PlayerTumble.HitEnemy"))
                 {
                     return new DeathContext { Cause = Cause.TumbledIntoEnemy };
                 }
-                if (method_path.StartsWith("PlayerTumble"))
+                if (methodPath.StartsWith("PlayerTumble"))
                 {
                     return new DeathContext { Cause = Cause.Impact };
                 }
-                if (method_path.StartsWith("SemiAffectExploding"))
+                if (methodPath.StartsWith("SemiAffectExploding"))
                 {
                     return new DeathContext { Cause = Cause.Explosion };
                 }
-                if (method_path.StartsWith("Arena"))
+                if (methodPath.StartsWith("Arena"))
                 {
                     return new DeathContext { Cause = Cause.Arena };
                 }
-                if (method_path.StartsWith("HealthDrainer") || method_path.StartsWith("PunManager") ||
-                    method_path.StartsWith("PlayerHealthGrab") || method_path.StartsWith("CosmeticWorldObject"))
+                if (methodPath.StartsWith("HealthDrainer") || methodPath.StartsWith("PunManager") ||
+                    methodPath.StartsWith("PlayerHealthGrab") || methodPath.StartsWith("CosmeticWorldObject"))
                 {
                     return new DeathContext { Cause = Cause.Drain };
                 }
