@@ -41,11 +41,10 @@ namespace HowTheyDied
 
         internal static bool WasOneShot(PlayerHealth health)
         {
-            KeyValuePair<int, float> before;
             // With maxHealth 100, a Hurt at t=10.0 starting from 100 and a death at t=10.3 gives
             // true (0.3 < 0.5, 100 >= 100). If that Hurt started from 80, it gives false. A null
             // health gives false.
-            return health != null && healthBefore.TryGetValue(health, out before) &&
+            return health != null && healthBefore.TryGetValue(health, out KeyValuePair<int, float> before) &&
                    Time.time - before.Value < 0.5f && before.Key >= health.maxHealth;
         }
 
@@ -64,7 +63,6 @@ namespace HowTheyDied
                 return new DeathContext { Cause = Cause.Tentacle };
             }
 
-            DeathContext context = null;
             // An enemy index names the killer directly.
             if (enemyIndex >= 0)
             {
@@ -81,17 +79,16 @@ namespace HowTheyDied
             {
                 // Current is only set while PlayerHurt or OnCollisionStay runs. Safe turns an
                 // exception in that lookup into null, so classification goes on.
-                context = Safe(() => Current(victim));
+                DeathContext context = Safe(() => Current(victim));
                 if (context != null)
                 {
                     return context;
                 }
             }
 
-            DeathContext remoteContext;
             // A remote cause older than two seconds is ignored, so a report from an earlier hit
             // does not name a later death. A victim without a photonView skips this step.
-            if (victim.photonView != null && remote.TryGetValue(victim.photonView.ViewID, out remoteContext) &&
+            if (victim.photonView != null && remote.TryGetValue(victim.photonView.ViewID, out DeathContext remoteContext) &&
                 Time.time - remoteContext.Time < 2f)
             {
                 return remoteContext;

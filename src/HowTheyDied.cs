@@ -79,10 +79,9 @@ namespace HowTheyDied
         internal static DeathContext Unpack(string packed)
         {
             string[] parts = (packed ?? "").Split('\u001F');
-            int cause;
             // Fewer than five parts or a non-numeric cause gives null, and the event is dropped.
             // Extra parts are ignored.
-            if (parts.Length < 5 || !int.TryParse(parts[0], out cause))
+            if (parts.Length < 5 || !int.TryParse(parts[0], out int cause))
             {
                 return null;
             }
@@ -119,16 +118,11 @@ namespace HowTheyDied
 
         internal static DeathRecord Unpack(object[] data)
         {
-            string text;
-            int level;
-            int seconds;
             // Exactly three elements, with boxed ints; anything else gives null.
-            if (data.Length != 3 || (text = data[0] as string) == null || !(data[1] is int) || !(data[2] is int))
+            if (data.Length != 3 || !(data[0] is string text) || !(data[1] is int level) || !(data[2] is int seconds))
             {
                 return null;
             }
-            level = (int)data[1];
-            seconds = (int)data[2];
             return new DeathRecord { Text = text, Level = level, Seconds = seconds };
         }
 
@@ -136,7 +130,7 @@ namespace HowTheyDied
         {
             // Level 3 and 125 seconds give "[L3 02:05]"; 6000 seconds or more print three-digit
             // minutes.
-            return "<color=#B01818>" + $"[L{Level} {Seconds / 60:00}:{Seconds % 60:00}]" + "</color> " + Text;
+            return $"<color=#B01818>[L{Level} {Seconds / 60:00}:{Seconds % 60:00}]</color> {Text}";
         }
     }
 
@@ -296,12 +290,12 @@ namespace HowTheyDied
             {
                 object[] data = e.CustomData as object[];
                 // A malformed payload is dropped.
-                if (data != null && data.Length == 2 && data[0] is int && data[1] is string packed)
+                if (data != null && data.Length == 2 && data[0] is int viewID && data[1] is string packed)
                 {
                     DeathContext context = DeathContext.Unpack(packed);
                     if (context != null)
                     {
-                        CauseTracker.Remote((int)data[0], context);
+                        CauseTracker.Remote(viewID, context);
                     }
                 }
                 // Other event codes share EventReceived and are ignored.
