@@ -43,8 +43,8 @@ namespace HowTheyDied
 
         internal static string Key(string objectName)
         {
-            // "Enemy Enemy Duck" becomes "Enemy Duck" after Clean, "enemy duck" after lowering, "
-            // duck" after the strip below, and "duck" after the regex.
+            // "Enemy Enemy Duck" becomes "Enemy Duck" after Clean, "enemy duck" after lowering,
+            // " duck" after the strip below, and "duck" after the regex.
             string key = Clean(objectName).ToLowerInvariant();
             if (key.StartsWith("enemy"))
             {
@@ -60,8 +60,8 @@ namespace HowTheyDied
                 return "";
             }
             string name = objectName.Replace("(Clone)", "");
-            // The prefix is only removed at the start, in any case, with an optional dash. "Enemy
-            // - Hunter(Clone)" becomes "Hunter".
+            // The prefix is only removed at the start, in any case, with an optional dash.
+            // "Enemy - Hunter(Clone)" becomes "Hunter".
             name = Regex.Replace(name, "^(Valuable|Item|Enemy)\\s*-?\\s*", "", RegexOptions.IgnoreCase);
             return name.Trim();
         }

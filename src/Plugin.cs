@@ -7,7 +7,6 @@ using UnityEngine;
 
 namespace HowTheyDied
 {
-    // === The start: the loader creates this ===
     [BepInPlugin(Guid, "HowTheyDied", "1.0.0")]
     public class Plugin : BaseUnityPlugin
     {
